@@ -415,7 +415,7 @@ internal class Program
             // A CLI analysis run or a machine already licensed locally claims no seat.
             remote = await RemoteStartup.RunAsync(remoteUrl, remoteApiKey, SettingsFile.DefaultPath,
                 interactive: !WindowsServiceHelpers.IsWindowsService() && Environment.UserInteractive,
-                claimSeat: !cliAnalysisMode && localLicense is null);
+                needSeat: !cliAnalysisMode && localLicense is null);
             // The null-conditional keeps a failed remote startup from throwing here; the null case
             // exits just below.
             remote?.State.Notes.Insert(0, localLine);

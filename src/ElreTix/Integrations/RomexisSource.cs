@@ -202,9 +202,9 @@ public sealed class RomexisSource(IOptions<AppSettings> opt, DicomService dicom,
                 SourcePath: path,
                 LocalPath: localPath,
                 FileExists: exists,
-                IsRaster: isRaster,
+                Supported: isRaster,
                 IsDicom: isDicom,
-                SizeBytes: size));
+                Size: size));
         }
         // This check runs only when there is no CaptureTime column and more than 3 images, so a
         // few genuinely date-only rows do not trigger the warning. Rows with a null date count as

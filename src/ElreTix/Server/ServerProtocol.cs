@@ -55,3 +55,38 @@ public sealed record PatientDto(
     string? Sex,
     DateTime? LastImageDate,
     int ImageCount);
+
+/// <summary>One image of a patient, as the server lists it.</summary>
+public sealed record ImageDto(
+    string ImageId,
+    DateTime? CaptureDate,
+    string? ImageType,
+    string FileName,
+    long Size,
+    bool FileExists,
+    bool Supported,
+    bool IsDicom);
+
+/// <summary>The answer to every seat call: whether a seat is held, and who holds the seats.</summary>
+public sealed record SeatResponse(
+    bool Granted,
+    string? LeaseId,
+    int SeatsTotal,
+    int SeatsUsed,
+    string? Reason,
+    SeatHolder[] Holders);
+
+/// <summary>A workstation holding a seat.</summary>
+public sealed record SeatHolder(string Host, string User, DateTime SinceUtc, DateTime LastSeenUtc);
+
+/// <summary>A workstation asks for a seat; <paramref name="PreviousLeaseId"/> takes back a lease the server has lost.</summary>
+public sealed record SeatAcquireRequest(string ClientId, string Host, string User, string Version, string? PreviousLeaseId);
+
+/// <summary>A heartbeat or release of the lease.</summary>
+public sealed record SeatLeaseRequest(string LeaseId);
+
+/// <summary>Every non-success answer: a short code and a sentence.</summary>
+public sealed record ErrorResponse(string Error, string Message);
+
+/// <summary>Who made a request, from its headers and connection.</summary>
+public sealed record ClientIdentity(string Host, string User, string Ip);

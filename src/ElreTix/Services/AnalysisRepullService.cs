@@ -704,7 +704,7 @@ public sealed class AnalysisRepullService
         var tmpPath = Path.Combine(Path.GetTempPath(), $"dc-preview-{Guid.NewGuid():N}.png");
         try
         {
-            if (!await api.TryDownloadFileAsync(url, tmpPath, ct, acceptHeader: "image/png,image/jpeg;q=0.9,*/*;q=0.5"))
+            if (!await api.TryDownloadFileAsync(url, tmpPath, ct, accept: "image/png,image/jpeg;q=0.9,*/*;q=0.5"))
             {
                 _log.LogWarning("The preview of analysis {Id} could not be downloaded from its preview_url (see the download warning above).", report.AnalysisUid);
                 return null;

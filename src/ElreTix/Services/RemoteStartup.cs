@@ -184,9 +184,9 @@ public static class RemoteStartup
         }
         else
         {
-            // Workstation license: in demo mode the local license is remembered; otherwise the server's
+            // Workstation license: with its own local license that license is remembered; otherwise the server's
             // license status is recorded as the server seat information.
-            if (LicenseGate.Current.Mode == LicenseMode.Demo)
+            if (LicenseGate.Current.Mode == LicenseMode.Licensed)
                 state.LocalLicense = LicenseGate.Current;
             else if (state.Hello != null)
                 LicenseGate.SetServerSeat(new ServerSeatInfo(client.ServerUrl, state.Hello.ServerName, state.Hello.LicenseStatus, state.Hello.SeatsTotal, state.Hello.SeatsUsed));

@@ -194,7 +194,7 @@ public sealed class AboutForm : Form
     /// Runs the dialog. When it was closed through the <c>License…</c> button, the licence status dialog is shown
     /// once <em>after</em> this dialog has closed rather than from inside it.
     /// </summary>
-    public static void Show(IWin32Window owner)
+    public static void Show(IWin32Window? owner = null)
     {
         try
         {

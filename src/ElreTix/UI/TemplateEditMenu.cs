@@ -137,7 +137,7 @@ internal static class TemplateEditMenu
         // Failed entries turn the final message into a warning but keep the list of what was
         // written.
         if (result.Failed.Count > 0)
-            done += "\n\nNot imported:\n" + string.Join("\n", result.Failed.Select(f => "  " + f.Name + ": " + f.Error));
+            done += "\n\nNot imported:\n" + string.Join("\n", result.Failed.Select(f => "  " + f.Name + ": " + f.Reason));
         MessageBox.Show(owner, done, "Import templates", MessageBoxButtons.OK,
             result.Failed.Count > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
     }

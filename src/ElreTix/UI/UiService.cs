@@ -24,12 +24,12 @@ public sealed class UiService : IHostedService
     private readonly StudyTracker _tracker;
     private readonly ReportTemplateService _xmlTemplates;
     private readonly WordTemplateService _wordTemplates;
-    private readonly Updates.UpdateService _updates;
+    private readonly Services.Updates.UpdateService _updates;
 
     public UiService(IEnumerable<IAppTab> tabs, IHostApplicationLifetime lifetime, SessionService session,
                      UiActivation activation, IOptions<AppSettings> opt, SeatGate seatGate, StudyTracker tracker,
                      ReportTemplateService xmlTemplates, WordTemplateService wordTemplates,
-                     Updates.UpdateService updates, Microsoft.Extensions.Logging.ILogger<UiService> log)
+                     Services.Updates.UpdateService updates, Microsoft.Extensions.Logging.ILogger<UiService> log)
     {
         _tabs = tabs; _seatGate = seatGate; _tracker = tracker;
         _xmlTemplates = xmlTemplates; _wordTemplates = wordTemplates; _updates = updates;
