@@ -517,7 +517,10 @@ public sealed class ProcessingPipeline : BackgroundService
             else if (_watch.ArchiveAfterProcessing)
             {
                 // A failed move must not demote the study to "not yet processed" (it would analyze it again on the next folder scan).
+                // A moved study is remembered too, so the same files dropped in again are not analysed twice.
+                var signature = ProcessedStudyStore.ComputeSignature(study.Files);
                 if (!MoveFiles(study, _watch.ArchiveFolder)) RememberLeftInInbox(study, "processed");
+                else _processed.MarkProcessed(study.StudyInstanceUid, signature);
             }
             else
                 _processed.MarkProcessed(study.StudyInstanceUid, ProcessedStudyStore.ComputeSignature(study.Files));
