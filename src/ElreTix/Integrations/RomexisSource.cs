@@ -288,8 +288,9 @@ public sealed class RomexisSource(IOptions<AppSettings> opt, DicomService dicom,
         var from = best.From.Replace('/', '\\').TrimEnd('\\');
         var to = best.To.Replace('/', '\\').TrimEnd('\\');
         // The remainder keeps its leading backslash. For example, From "C:/Images/" and To
-        // "\\PC\Img" turn "C:\Images\2024\a.dcm" into "\\PC\Img\2024\a.dcm".
-        return to + p[from.Length..];
+        // "\\PC\Img" turn "C:\Images\2024\a.dcm" into "\\PC\Img\2024\a.dcm". Off Windows the
+        // mapped path takes this machine's separator.
+        return (to + p[from.Length..]).Replace('\\', Path.DirectorySeparatorChar);
     }
 
     private static Dictionary<string, int> ColumnMap(DbDataReader r, string queryName, params string[] required)
