@@ -91,7 +91,7 @@ public sealed class FolderWatcherService(
         // Studies on a CD/DVD cannot be moved to the archive: they are remembered per disc instead.
         var discOf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var dir in files.Where(f => DicomService.IsDicomDir(f) && OnDisc(f)))
-            foreach (var f in dicom.ExpandDicomDirs([dir])) discOf.TryAdd(Path.GetFullPath(f), dir);
+            foreach (var f in dicom.ReadDicomDir(dir) ?? []) discOf.TryAdd(f, dir);
 
         foreach (var study in dicom.GroupIntoStudies(dicom.ExpandDicomDirs(files).Where(dicom.IsDicomFile)))
         {

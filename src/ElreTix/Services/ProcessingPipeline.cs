@@ -514,16 +514,14 @@ public sealed class ProcessingPipeline : BackgroundService
         {
             if (_watch.ArchiveAfterProcessing && study.DiscDicomDir is not null && study.DiscSignature is not null)
                 _discs.MarkDone(study.StudyInstanceUid, study.DiscSignature, ok: true);
-            else if (_watch.ArchiveAfterProcessing)
+            else
             {
-                // A failed move must not demote the study to "not yet processed" (it would analyze it again on the next folder scan).
-                // A moved study is remembered too, so the same files dropped in again are not analysed twice.
+                // Taken before the move; a moved study is remembered too, so the same files dropped in again are not analysed twice.
                 var signature = ProcessedStudyStore.ComputeSignature(study.Files);
-                if (!MoveFiles(study, _watch.ArchiveFolder)) RememberLeftInInbox(study, "processed");
+                // A failed move must not demote the study to "not yet processed" (it would analyze it again on the next folder scan).
+                if (_watch.ArchiveAfterProcessing && !MoveFiles(study, _watch.ArchiveFolder)) RememberLeftInInbox(study, "processed");
                 else _processed.MarkProcessed(study.StudyInstanceUid, signature);
             }
-            else
-                _processed.MarkProcessed(study.StudyInstanceUid, ProcessedStudyStore.ComputeSignature(study.Files));
         }
 
         if (normalizedTemps is not null)

@@ -84,9 +84,9 @@ public sealed class ReportTemplateService(IOptions<AppSettings> opt, ConditionLa
         ["FindingCount"] = report.Findings.Count.ToString(),
     };
 
-    /// <summary>Fills known placeholders; an unknown one stays visible in the output.</summary>
-    private static string Fill(string text, Dictionary<string, string> values) =>
-        Placeholder.Replace(text, m => values.TryGetValue(m.Groups[1].Value, out var v) ? SecurityElement.Escape(v) : m.Value);
+    /// <summary>Fills known placeholders, XML-escaped unless <paramref name="xml"/> is false; an unknown one stays visible in the output.</summary>
+    internal static string Fill(string text, Dictionary<string, string> values, bool xml = true) =>
+        Placeholder.Replace(text, m => !values.TryGetValue(m.Groups[1].Value, out var v) ? m.Value : xml ? SecurityElement.Escape(v) : v);
 
     private string EffectivePath() => TemplateFilePath is { Length: > 0 } path
         ? path

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using DocumentFormat.OpenXml.Packaging;
@@ -24,8 +23,6 @@ namespace ElreTix.Services;
 /// </remarks>
 public sealed class WordTemplateService(IOptions<AppSettings> opt, ConditionLabeler labels, ILogger<WordTemplateService> log)
 {
-    private static readonly Regex Placeholder = new(@"\{\{(\w+)\}\}");
-
     private readonly ReportSettings _cfg = opt.Value.Report;
 
     /// <summary>Prepares the templates folder and logs which study kinds have a template.</summary>
@@ -80,7 +77,7 @@ public sealed class WordTemplateService(IOptions<AppSettings> opt, ConditionLabe
             {
                 // Word splits text into runs at will: the filled text goes into the first one.
                 var texts = p.Descendants<Text>().ToList();
-                texts[0].Text = Placeholder.Replace(text, m => values.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
+                texts[0].Text = ReportTemplateService.Fill(text, values, xml: false);
                 texts[0].Space = SpaceProcessingModeValues.Preserve;
                 foreach (var t in texts.Skip(1)) t.Text = "";
             }
