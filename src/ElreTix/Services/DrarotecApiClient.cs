@@ -162,7 +162,7 @@ public sealed class DrarotecApiClient : IDrarotecApiClient
             if (status.Complete)
             {
                 _log.LogInformation("Drarotec analysis {Uid} complete.", analysisUid);
-                return ToReport(json);
+                return ToReport(status, json);
             }
             if (status.StatusText != shown)
                 _log.LogInformation("Drarotec analysis {Uid}: {Status}…", analysisUid, shown = status.StatusText);
@@ -256,7 +256,7 @@ public sealed class DrarotecApiClient : IDrarotecApiClient
         var json = await ReadAsync("read analysis", HttpMethod.Get, $"v2/analyses/{Esc(analysisUid)}", null, ct, nullIfNotFound: true);
         if (json is null) return null;
         var status = JsonSerializer.Deserialize<AnalysisSummary>(json, J)!;
-        if (status.Complete && string.IsNullOrEmpty(status.Error)) return ToReport(json);
+        if (status.Complete && string.IsNullOrEmpty(status.Error)) return ToReport(status, json);
         _log.LogWarning("Drarotec analysis {Uid} is {Status} — it has no report yet.", analysisUid, status.StatusText);
         return null;
     }
@@ -270,9 +270,8 @@ public sealed class DrarotecApiClient : IDrarotecApiClient
 
     private sealed record UploadUrls(Dictionary<string, string> Urls);
 
-    private DrarotecReport ToReport(string json)
+    private DrarotecReport ToReport(AnalysisSummary status, string json)
     {
-        var status = JsonSerializer.Deserialize<AnalysisSummary>(json, J)!;
         var body = JsonSerializer.Deserialize<ReportFields>(json, J)!;
         return new DrarotecReport
         {
