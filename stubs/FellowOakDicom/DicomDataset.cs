@@ -90,14 +90,16 @@ public class DicomDataset : IEnumerable<DicomItem>
             ? DicomEncoding.GetEncoding(term)
             : Parent?.TextEncoding ?? Encoding.ASCII;
 
-    private static bool IsText(string vr) => vr is "LO" or "LT" or "PN" or "SH" or "ST" or "UC" or "UT";
+    /// <summary>Text VRs are in the data set's character set; other strings, and that term itself, are ASCII.</summary>
+    private Encoding EncodingFor(DicomTag tag, string vr) =>
+        vr is "LO" or "LT" or "PN" or "SH" or "ST" or "UC" or "UT" && tag != DicomTag.SpecificCharacterSet ? TextEncoding : Encoding.ASCII;
 
     private object[] ReadValues(DicomElement el)
     {
         var d = el.Buffer.Data;
         if (el is DicomStringElement)
         {
-            var text = (IsText(el.VR) && el.Tag != DicomTag.SpecificCharacterSet ? TextEncoding : Encoding.ASCII).GetString(d);
+            var text = EncodingFor(el.Tag, el.VR).GetString(d);
             if (text.TrimEnd(' ', '\0').Length == 0) return [];
             return el.VR is "LT" or "ST" or "UT" or "UR" ? [text.TrimEnd(' ', '\0')]
                 : text.Split('\\').Select(s => (object)s.Trim(' ', '\0')).ToArray();
@@ -130,7 +132,7 @@ public class DicomDataset : IEnumerable<DicomItem>
             var parts = values.Select(v => vr == "DS" ? DecimalString(Convert.ToDouble(v, Inv))
                 : vr == "IS" ? Convert.ToInt64(v, Inv).ToString(Inv) : Convert.ToString(v, Inv) ?? "").ToArray();
             DicomValidation.Check(tag, vr, parts);
-            var bytes = (IsText(vr) && tag != DicomTag.SpecificCharacterSet ? TextEncoding : Encoding.ASCII).GetBytes(string.Join('\\', parts));
+            var bytes = EncodingFor(tag, vr).GetBytes(string.Join('\\', parts));
             return Pad(bytes, vr == "UI" ? (byte)0 : (byte)' ');
         }
         var ms = new MemoryStream();

@@ -120,7 +120,7 @@ public class DicomFile
             if (explicitVR)
             {
                 vr = Encoding.ASCII.GetString(In.ReadBytes(2));
-                if (vr is "OB" or "OD" or "OF" or "OL" or "OV" or "OW" or "SQ" or "SV" or "UC" or "UN" or "UR" or "UT" or "UV")
+                if (DicomElement.HasLongLength(vr))
                 {
                     In.ReadUInt16();
                     length = In.ReadUInt32();

@@ -20,6 +20,10 @@ public class DicomElement : DicomItem
     internal static bool IsStringVR(string vr) =>
         vr is "AE" or "AS" or "CS" or "DA" or "DS" or "DT" or "IS" or "LO" or "LT" or "PN" or "SH" or "ST" or "TM" or "UC" or "UI" or "UR" or "UT";
 
+    /// <summary>VRs whose explicit-VR header has two reserved bytes and a 32-bit length (PS3.5 7.1.2).</summary>
+    internal static bool HasLongLength(string vr) =>
+        vr is "OB" or "OD" or "OF" or "OL" or "OV" or "OW" or "SQ" or "SV" or "UC" or "UN" or "UR" or "UT" or "UV";
+
     /// <summary>Creates the element class that fits the VR.</summary>
     internal static DicomElement Create(DicomTag tag, string vr, byte[] data) =>
         IsStringVR(vr) ? new DicomStringElement(tag, vr, new MemoryByteBuffer(data)) : new DicomElement(tag, vr, new MemoryByteBuffer(data));

@@ -76,7 +76,7 @@ internal static class DicomFileWriter
         w.Write(tag.Element);
         if (!explicitVR) { w.Write(length); return; }
         w.Write(Encoding.ASCII.GetBytes(vr));
-        if (vr is "OB" or "OD" or "OF" or "OL" or "OV" or "OW" or "SQ" or "SV" or "UC" or "UN" or "UR" or "UT" or "UV")
+        if (DicomElement.HasLongLength(vr))
         {
             w.Write((ushort)0);
             w.Write(length);
