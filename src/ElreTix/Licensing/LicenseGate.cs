@@ -21,7 +21,11 @@ public static class LicenseGate
     private const string TrialRegSubKey = @"SOFTWARE\" + AppIdentity.VendorFolder + @"\" + AppIdentity.StorageId;
     private const string TrialValueName = "FirstRun";
 
-    private static readonly string[] AcceptedAppIds = { AppIdentity.LicenseAppId, AppIdentity.LegacyLicenseAppId };
+    /// <summary>The app ids a licence file may carry: this product's and the pre-1.7.0 one.</summary>
+    internal static readonly string[] AcceptedAppIds = { AppIdentity.LicenseAppId, AppIdentity.LegacyLicenseAppId };
+
+    /// <summary>Where this product's licence files are looked for, and installed.</summary>
+    internal static LicenseLocations Locations => new(AppIdentity.StorageId, AppIdentity.VendorFolder);
 
     private static volatile GateResult _current =
         new(LicenseMode.Blocked, BlockReason: "The license has not been checked yet.");
@@ -97,7 +101,7 @@ public static class LicenseGate
     /// </summary>
     private static (LicenseResult File, string Path) Resolve()
     {
-        var locations = new LicenseLocations(AppIdentity.StorageId, AppIdentity.VendorFolder);
+        var locations = Locations;
         var found = locations.Resolve(AcceptedAppIds);
         if (found.IsValid)
             return (found.Result, found.Path!);

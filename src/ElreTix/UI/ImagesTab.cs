@@ -15,7 +15,6 @@ public sealed class ImagesTab(IImagingSource source, StudySubmitter submitter, S
 
     public Control CreateControl()
     {
-        var ui = SynchronizationContext.Current!;
         var root = new Panel { Dock = DockStyle.Fill };
         var search = TabParts.SearchBox("Name or patient ID");
         var patients = TabParts.NewList(("Patient", 200), ("Patient ID", 110), ("Birth date", 85), ("Sex", 40),
@@ -78,15 +77,10 @@ public sealed class ImagesTab(IImagingSource source, StudySubmitter submitter, S
             }, log);
         }
 
-        // Ended fires on a pipeline thread; a failure here must never reach the pipeline.
-        void OnEnded(string uid)
+        TabParts.OnStudyEnded(tracker, root, uid =>
         {
-            if (uid != queued) return;
-            try { ui.Post(_ => { if (!status.IsDisposed) status.Text = $"The study ended at {DateTime.Now:HH:mm:ss}: reports in the output folder (the log tells of any failure)."; }, null); }
-            catch { /* the window is gone */ }
-        }
-        tracker.Ended += OnEnded;
-        root.Disposed += (_, _) => tracker.Ended -= OnEnded;
+            if (uid == queued) status.Text = $"The study ended at {DateTime.Now:HH:mm:ss}: reports in the output folder (the log tells of any failure).";
+        });
 
         var lower = new Panel();
         lower.Controls.AddRange([images, TabParts.NewBar(DockStyle.Bottom, TabParts.Caption("Study type"), type, TabParts.NewButton("Upload ticked images", Upload))]);

@@ -31,14 +31,7 @@ public sealed class LegalNoticeForm : Form
     private LegalNoticeForm(bool acceptance)
     {
         Text = (acceptance ? "Before you start — " : "") + "License agreement and notices";
-        Icon = CompanyInfo.AppIcon();
-        StartPosition = FormStartPosition.CenterScreen;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = acceptance;
-        // Raised above other windows at start-up, when no window of the program is there yet.
-        TopMost = acceptance;
-        BackColor = CompanyInfo.DialogBackground;
+        UiTheme.SetUpDialog(this, ownerless: acceptance);
         ClientSize = new Size(640, 520);
         MinimumSize = new Size(480, 380);
 

@@ -15,8 +15,6 @@ public sealed class LicenseErrorForm : Form
     private const string Contact =
         "Contact Vendor Software Ltd. (support@vendor.example / +1 555 0100 / www.vendor.example) to obtain a license.";
 
-    private static readonly string[] AcceptedAppIds = [AppIdentity.LicenseAppId, AppIdentity.LegacyLicenseAppId];
-    private static readonly Color Alarm = Color.FromArgb(183, 28, 28);
     private static readonly Color Caution = Color.FromArgb(138, 90, 0);
     private const int TextWidth = 480;
 
@@ -34,15 +32,8 @@ public sealed class LicenseErrorForm : Form
     {
         _closeOnInstall = closeOnInstall;
         Text = AppIdentity.ProductName + " — license";
-        Icon = CompanyInfo.AppIcon();
-        StartPosition = ownerless ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
+        UiTheme.SetUpDialog(this, ownerless);
         FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        // At start-up there is no other window of the program to find this one by.
-        ShowInTaskbar = ownerless;
-        TopMost = ownerless;
-        BackColor = CompanyInfo.DialogBackground;
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new Padding(16, 14, 16, 10);
@@ -96,8 +87,7 @@ public sealed class LicenseErrorForm : Form
             Filter = "License file (*.dat)|*.dat|All files (*.*)|*.*",
         };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        var result = LicenseInstaller.Install(AcceptedAppIds, dlg.FileName,
-            new LicenseLocations(AppIdentity.StorageId, AppIdentity.VendorFolder));
+        var result = LicenseInstaller.Install(LicenseGate.AcceptedAppIds, dlg.FileName, LicenseGate.Locations);
         MessageBox.Show(this, LicenseText.Describe(result), "Install license", MessageBoxButtons.OK,
             result.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         if (!result.Success) return;
@@ -121,7 +111,7 @@ public sealed class LicenseErrorForm : Form
     /// </summary>
     public static bool ShowBlocking(string blockReason, string machineId) => UiTheme.RunOnSta(() =>
     {
-        using var form = new LicenseErrorForm("This computer has no valid license for " + AppIdentity.ProductName + ".", Alarm,
+        using var form = new LicenseErrorForm("This computer has no valid license for " + AppIdentity.ProductName + ".", CompanyInfo.Alarm,
             blockReason + "\n\nThe program stops when this window is closed, unless a license is installed.",
             machineId, "Exit", closeOnInstall: true, ownerless: true);
         form.ShowDialog();
@@ -151,7 +141,7 @@ public sealed class LicenseErrorForm : Form
         var gate = LicenseGate.Current;
         return gate.Mode switch
         {
-            LicenseMode.Blocked => ("Not licensed", Alarm,
+            LicenseMode.Blocked => ("Not licensed", CompanyInfo.Alarm,
                 gate.BlockReason + " New analyses are refused until a license is installed."),
             LicenseMode.Trial => (gate.ShortStatus, Caution,
                 "No license is installed; the program runs as a trial. Install the license file you received to keep using it after the trial."),

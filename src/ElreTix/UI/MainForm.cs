@@ -12,8 +12,6 @@ namespace ElreTix.UI;
 /// </summary>
 public sealed class MainForm : Form
 {
-    private static readonly Color Alarm = Color.FromArgb(183, 28, 28);
-
     private readonly IHostApplicationLifetime _lifetime;
     private readonly SessionService _session;
     private readonly SeatGate _seatGate;
@@ -270,7 +268,7 @@ public sealed class MainForm : Form
         Text = AppIdentity.ProductName + LicenseGate.Current.TitleSuffix;
         _sessionStatus.Text = _session.Description is { } who ? "Drarotec: " + who : "Drarotec: not signed in";
         _licenseStatus.Text = _seatGate.Licensed ? LicenseGate.Current.ShortStatus : "Analysis refused: " + _seatGate.BlockReason;
-        _licenseStatus.ForeColor = _seatGate.Licensed ? CompanyInfo.Ink : Alarm;
+        _licenseStatus.ForeColor = _seatGate.Licensed ? CompanyInfo.Ink : CompanyInfo.Alarm;
         var n = _tracker.ActiveCount;
         _studiesStatus.Text = n == 0 ? "No active studies" : $"{n} active stud{(n == 1 ? "y" : "ies")}";
         if (_server is not null) _serverStatus.Text = "Server listening on " + _server.ListenUrl;

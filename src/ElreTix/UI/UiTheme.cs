@@ -45,6 +45,20 @@ public static class UiTheme
     }
 
     /// <summary>
+    /// The frame the program's own dialogs share. One with no owner (at start-up no window of the
+    /// program is there to find it by) centres on the screen, shows in the taskbar and is raised
+    /// above other windows; one with an owner centres on it.
+    /// </summary>
+    internal static void SetUpDialog(Form dialog, bool ownerless)
+    {
+        dialog.Icon = CompanyInfo.AppIcon();
+        dialog.StartPosition = ownerless ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
+        dialog.MinimizeBox = dialog.MaximizeBox = false;
+        dialog.ShowInTaskbar = dialog.TopMost = ownerless;
+        dialog.BackColor = CompanyInfo.DialogBackground;
+    }
+
+    /// <summary>
     /// Runs <paramref name="dialog"/> on a single-threaded apartment, as WinForms dialogs, the
     /// clipboard and file dialogs need; from any other thread (the async Main) it runs on a new
     /// STA thread and is waited for. A failure gives <paramref name="fallback"/>.

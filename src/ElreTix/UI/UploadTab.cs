@@ -34,7 +34,6 @@ public sealed class UploadTab(StudySubmitter submitter, StudyTracker tracker, Di
 
     public Control CreateControl()
     {
-        var ui = SynchronizationContext.Current!;
         var root = new Panel { Dock = DockStyle.Fill };
         var list = TabParts.NewList(("Patient", 170), ("Patient ID", 100), ("Birth date", 80), ("Modality", 65),
             ("Files", 45), ("Study type", 85), ("Status", 330));
@@ -174,26 +173,15 @@ public sealed class UploadTab(StudySubmitter submitter, StudyTracker tracker, Di
             Paint(e);
         }
 
-        // Ended fires on a pipeline thread; a failure here must never reach the pipeline.
-        void OnEnded(string uid)
+        TabParts.OnStudyEnded(tracker, root, uid =>
         {
-            try
+            foreach (var e in list.Items.Cast<ListViewItem>().Select(i => (Entry)i.Tag!).Where(e => e.QueuedUid == uid))
             {
-                ui.Post(_ =>
-                {
-                    if (list.IsDisposed) return;
-                    foreach (var e in list.Items.Cast<ListViewItem>().Select(i => (Entry)i.Tag!).Where(e => e.QueuedUid == uid))
-                    {
-                        e.State = e.Cancelled ? $"Cancelled {DateTime.Now:HH:mm:ss}"
-                            : $"Ended {DateTime.Now:HH:mm:ss}: reports in the output folder (the log tells of any failure)";
-                        Paint(e);
-                    }
-                }, null);
+                e.State = e.Cancelled ? $"Cancelled {DateTime.Now:HH:mm:ss}"
+                    : $"Ended {DateTime.Now:HH:mm:ss}: reports in the output folder (the log tells of any failure)";
+                Paint(e);
             }
-            catch { /* the window is gone */ }
-        }
-        tracker.Ended += OnEnded;
-        root.Disposed += (_, _) => tracker.Ended -= OnEnded;
+        });
         type.SelectedIndexChanged += (_, _) => { if (current is not null) { current.Type = type.Text; Paint(current); } };
 
         var fields = TabParts.NewBar(DockStyle.Bottom,
@@ -359,6 +347,23 @@ internal static class TabParts
 
     public static string[] AnalysisCells(AnalysisRow r) =>
         [When(r.Summary.CreatedAt), r.Modality, r.Summary.AnalysisType, r.Summary.StatusText, r.Patient?.DisplayName ?? "", r.Patient?.PatientId ?? ""];
+
+    /// <summary>
+    /// Calls <paramref name="ended"/> on the UI thread (this one) with the UID of each study that
+    /// ends while <paramref name="root"/> is there.
+    /// </summary>
+    public static void OnStudyEnded(StudyTracker tracker, Control root, Action<string> ended)
+    {
+        var ui = SynchronizationContext.Current!;
+        // Ended fires on a pipeline thread; a failure here must never reach the pipeline.
+        void OnEnded(string uid)
+        {
+            try { ui.Post(_ => { if (!root.IsDisposed) ended(uid); }, null); }
+            catch { /* the window is gone */ }
+        }
+        tracker.Ended += OnEnded;
+        root.Disposed += (_, _) => tracker.Ended -= OnEnded;
+    }
 
     /// <summary>
     /// Runs <paramref name="work"/> off the UI thread with the tab disabled, then <paramref name="done"/>
