@@ -22,22 +22,31 @@ public sealed class CliListenerService(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+        var pipe = CreatePipe();
+        while (pipe is not null)
         {
-            NamedPipeServerStream pipe;
-            try { pipe = CreatePipe(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                log.LogWarning("The command-line pipe could not be opened ({Error}); --send and a second launch cannot reach this instance.", ex.Message);
-                return;
-            }
             try { await pipe.WaitForConnectionAsync(stoppingToken); }
             catch (OperationCanceledException) { await pipe.DisposeAsync(); return; }
-            _ = ServeAsync(pipe, stoppingToken);   // the next client can connect meanwhile
+            // The next instance opens before this one is served and closed: on Linux the pipe
+            // closes with its last instance, dropping a client that connects just then.
+            var next = CreatePipe();
+            _ = ServeAsync(pipe, stoppingToken);
+            pipe = next;
         }
     }
 
-    private static NamedPipeServerStream CreatePipe()
+    /// <summary>A new instance of the pipe, or null (logged) when it cannot be opened.</summary>
+    private NamedPipeServerStream? CreatePipe()
+    {
+        try { return OpenInstance(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            log.LogWarning("The command-line pipe could not be opened ({Error}); --send and a second launch cannot reach this instance.", ex.Message);
+            return null;
+        }
+    }
+
+    private static NamedPipeServerStream OpenInstance()
     {
         if (!OperatingSystem.IsWindows())
             return new NamedPipeServerStream(CliProtocol.PipeName, PipeDirection.InOut,

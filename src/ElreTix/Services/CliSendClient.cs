@@ -73,9 +73,9 @@ public static class CliSendClient
     {
         try
         {
-            // Impersonation lets the program check, as this user, that the files are the user's to hand over.
+            // The running program never acts as this user, so whoever serves the pipe may only identify it.
             using var pipe = new NamedPipeClientStream(".", CliProtocol.PipeName, PipeDirection.InOut,
-                PipeOptions.None, TokenImpersonationLevel.Impersonation);
+                PipeOptions.None, TokenImpersonationLevel.Identification);
             pipe.Connect(ConnectTimeoutMs);
             using var reader = new StreamReader(pipe);
             using var writer = new StreamWriter(pipe) { AutoFlush = true };

@@ -32,7 +32,7 @@ public static class UpdateTool
                 throw new UpdateException("Not an http(s) address: " + args[3]);
             var (sha256, size) = UpdateSigning.HashFile(args[1]);
             var manifest = UpdateSigning.Sign(new UpdateManifest(UpdateVersions.Product, UpdateVersions.Text(version),
-                DateTime.UtcNow.ToString("yyyy-MM-dd"), minimum is null ? null : UpdateVersions.Text(minimum),
+                DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), minimum is null ? null : UpdateVersions.Text(minimum),
                 args[3], sha256, size), File.ReadAllText(args[4]));
             var path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[1]))!, UpdateService.ManifestFileName);
             File.WriteAllText(path, manifest.ToJson());
