@@ -113,7 +113,7 @@ public sealed class PipelineTests : IDisposable
     public void WordTemplate_is_used_only_when_the_kinds_file_exists_and_fills_it()
     {
         var template = Path.Combine(_root, "io.docx");
-        var words = new WordTemplateService(Settings(r => r.WordTemplatePathIO = template), Labels(), NullLogger<WordTemplateService>.Instance);
+        var words = new WordTemplateService(Settings(r => (r.WordTemplatePathIO, r.WordTemplatePathPX) = (template, Path.Combine(_root, "px.docx"))), Labels(), NullLogger<WordTemplateService>.Instance);
         Assert.False(words.IsActiveFor(StudyKind.IO));
         using (var doc = WordprocessingDocument.Create(template, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
         {
