@@ -456,7 +456,7 @@ internal class Program
                 return;               // setup required but not completed
         }
 
-        builder.Services.Configure<AppSettings>(builder.Configuration.GetSection("App"));
+        AppSettings.Bind(builder.Services, builder.Configuration.GetSection("App"));
         // The secrets are stored protected in the file and revealed only when the options are
         // bound. Any code reading the raw configuration keys still sees the protected form.
         builder.Services.PostConfigure<AppSettings>(a =>

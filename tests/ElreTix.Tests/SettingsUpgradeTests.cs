@@ -3,6 +3,8 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ElreTix.Configuration;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace ElreTix.Tests;
@@ -131,5 +133,23 @@ public sealed class SettingsUpgradeTests : IDisposable
         Assert.False(result.Written);
         Assert.Equal("""{ "App": { "LogFolder": """, File.ReadAllText(path));
         Assert.False(File.Exists(path + SettingsUpgrade.BackupSuffix));
+    }
+
+    [Fact]
+    public void ListInTheFileReplacesTheDefaultList()
+    {
+        var path = Path.Combine(_dir, "appsettings.json");
+        File.WriteAllText(path, """
+            { "App": { "Server": { "SharedSections": ["Drarotec"] }, "Report": { "RootCanalCountCodes": [1010], "AnnotatedColors": { "FilledAnatomies": [] } } } }
+            """);
+        var services = new ServiceCollection();
+        AppSettings.Bind(services, new ConfigurationBuilder().AddJsonFile(path).Build().GetSection("App"));
+
+        var app = services.BuildServiceProvider().GetRequiredService<IOptions<AppSettings>>().Value;
+
+        Assert.Equal(["Drarotec"], app.Server.SharedSections);
+        Assert.Equal([1010], app.Report.RootCanalCountCodes);
+        Assert.Empty(app.Report.AnnotatedColors.FilledAnatomies);
+        Assert.Equal(new ReportSettings().AnnotatedAnatomies, app.Report.AnnotatedAnatomies);
     }
 }

@@ -43,6 +43,27 @@ public sealed class AppSettings
     /// default; turn off if you don't need it.
     /// </summary>
     public bool ShowPatientsTab { get; set; } = true;
+
+    /// <summary>
+    /// Binds the App section to the options. A list the section names is the list in force: the
+    /// binder alone adds the file's items to a class's default list, so such a list is emptied first.
+    /// </summary>
+    public static void Bind(IServiceCollection services, IConfigurationSection section)
+    {
+        services.Configure<AppSettings>(a => EmptyListsNamedIn(a, section));
+        services.Configure<AppSettings>(section);
+    }
+
+    private static void EmptyListsNamedIn(object settings, IConfiguration section)
+    {
+        foreach (var p in settings.GetType().GetProperties().Where(p => p.CanWrite && section.GetSection(p.Name).Exists()))
+        {
+            if (p.PropertyType.IsArray)
+                p.SetValue(settings, Array.CreateInstance(p.PropertyType.GetElementType()!, 0));
+            else if (p.PropertyType.Namespace == typeof(AppSettings).Namespace && p.GetValue(settings) is { } child)
+                EmptyListsNamedIn(child, section.GetSection(p.Name));
+        }
+    }
 }
 
 public sealed class WatcherSettings
