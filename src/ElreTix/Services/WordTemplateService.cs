@@ -28,6 +28,8 @@ public sealed class WordTemplateService(IOptions<AppSettings> opt, ConditionLabe
     /// <summary>Prepares the templates folder and logs which study kinds have a template.</summary>
     public void Load()
     {
+        // The general template serves a kind whose own setting is empty: it is prepared as well.
+        TemplateLocation.Prepare(_cfg.WordTemplatePath, log);
         foreach (var kind in Enum.GetValues<StudyKind>())
         {
             var path = TemplateLocation.Prepare(Configured(kind), log);
