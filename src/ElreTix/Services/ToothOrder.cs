@@ -38,7 +38,7 @@ public static class ToothOrder
     public static List<CompositeFinding> Compose(IReadOnlyList<Finding> findings, Func<int, int?> parentOf,
                                                  Func<int?, int>? rankOf = null)
     {
-        // With the default rank every key is equal, so the stable List.Sort below leaves document
+        // With the default rank every key is equal, so the stable OrderBy below leaves document
         // order unchanged.
         rankOf ??= _ => 0;                                  // neutral: keep the document-order tie-break below.
         // Codes present anywhere in the list; a finding counts as a modifier only if its parent
@@ -59,16 +59,16 @@ public static class ToothOrder
                 if (f.Code is int k) byCode[k] = composite;
             }
         // The second pass runs after every main row exists, so a modifier listed before its parent
-        // still finds its host.
+        // still finds its host. A modifier of a modifier climbs its parents to the main row they reach.
         foreach (var f in findings)
-            if (f.Code is int c && parentOf(c) is int p && byCode.TryGetValue(p, out var host))
-                host.Modifiers.Add(f);
-        // Stable sub-order: hierarchy when available, doc order otherwise.
-        foreach (var cf in result)  cf.Modifiers.Sort((a, b) => rankOf(a.Code).CompareTo(rankOf(b.Code)));
-        // List.Sort is not guaranteed stable, so findings with equal ranks may come out in any
-        // order.
-        result.Sort((a, b) => rankOf(a.Main.Code).CompareTo(rankOf(b.Main.Code)));
-        return result;
+            if (f.Code is int c && parentOf(c) is int p)
+            {
+                for (var seen = new HashSet<int>(); !byCode.ContainsKey(p) && present.Contains(p) && seen.Add(p) && parentOf(p) is int up; ) p = up;
+                if (byCode.TryGetValue(p, out var host)) host.Modifiers.Add(f);
+            }
+        // Stable sub-order: hierarchy when available, doc order otherwise (OrderBy is stable, List.Sort is not).
+        return result.Select(cf => cf with { Modifiers = cf.Modifiers.OrderBy(m => rankOf(m.Code)).ToList() })
+                     .OrderBy(cf => rankOf(cf.Main.Code)).ToList();
     }
 
     /// <summary>The flat list of findings sorted by tooth in dentition order. Stable.</summary>
