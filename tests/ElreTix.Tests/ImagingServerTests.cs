@@ -172,12 +172,14 @@ public sealed class ImagingServerTests(ImagingServerFixture f) : IClassFixture<I
         Assert.Equal(new FileInfo(Path.Combine(f.Images, "0001", "102.png")).Length, photo.Size);
         Assert.Equal(("103.dcm", false, new DateTime(2023, 11, 20)), (missing.SourcePath, missing.FileExists, missing.CaptureDate));
 
-        var paths = await source.FetchToLocalAsync("1", [pano, photo], null, Ct);
+        // An image the server names no file for is saved under its id.
+        var paths = await source.FetchToLocalAsync("1", [pano, photo, photo with { SourcePath = null }], null, Ct);
         try
         {
             Assert.EndsWith("101.dcm", paths[0]);
             Assert.Equal(File.ReadAllBytes(Path.Combine(f.Images, "0001", "101.dcm")), File.ReadAllBytes(paths[0]));
             Assert.EndsWith("102.png", paths[1]);
+            Assert.EndsWith("102_102.bin", paths[2]);
         }
         finally { Directory.Delete(Path.GetDirectoryName(paths[0])!, true); }
 

@@ -64,9 +64,9 @@ public sealed class RemoteImagingSource : IImagingSource
         {
             foreach (var img in images)
             {
-                // An empty source path falls back to the image id with a ".bin" extension.
-                var name   = img.SourcePath.Length > 0 ? Sanitize(img.SourcePath)
-                                                       : Sanitize(img.ImageId) + ".bin";
+                // A missing or empty source path falls back to the image id with a ".bin" extension.
+                var name   = !string.IsNullOrEmpty(img.SourcePath) ? Sanitize(img.SourcePath)
+                                                                   : Sanitize(img.ImageId) + ".bin";
                 // The image id prefix keeps two images that report the same file name from
                 // overwriting each other in one folder.
                 var target = Path.Combine(folder, Sanitize(img.ImageId) + "_" + name);
