@@ -366,10 +366,14 @@ public sealed class AnalysisRepullService
     public async Task<(IReadOnlyList<AnalysisRow> Rows, int PatientCount, bool More)> SearchAnalysesAsync(
         string term, CancellationToken ct, int maxPatients = 50)
     {
+        // Null and whitespace-only terms find nothing, as in SearchPatientsAsync.
+        term = (term ?? "").Trim();
+        if (term.Length == 0) return ([], 0, false);
+
         using var scope = _scopes.CreateScope();
         var api = scope.ServiceProvider.GetRequiredService<IDrarotecApiClient>();
         await api.EnsureAuthenticatedAsync(ct);
-        var patients = await SearchPatientsCoreAsync(api, term.Trim(), ct);
+        var patients = await SearchPatientsCoreAsync(api, term, ct);
 
         var take = patients.Take(maxPatients).ToList();
         var rows = new List<AnalysisRow>();
