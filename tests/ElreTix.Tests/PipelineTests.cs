@@ -74,6 +74,14 @@ public sealed class PipelineTests : IDisposable
         // As the Word report composes a tooth: the secondary caries rides on its filling.
         var rows = ToothOrder.Compose([new Finding { Code = 12 }, new Finding { Code = 1 }, new Finding { Code = 3 }], sl.ParentOf, sl.OrderRank);
         Assert.Equal("1; 3+12", string.Join("; ", rows.Select(r => string.Join("+", r.Modifiers.Prepend(r.Main).Select(f => f.Code)))));
+
+        // Equal ranks keep document order, also past the size where List.Sort stops being stable.
+        var many = Enumerable.Range(101, 20).Select(c => new Finding { Code = c }).ToList();
+        Assert.Equal(many, ToothOrder.Compose(many, _ => null).Select(r => r.Main));
+        Assert.Equal(many, Assert.Single(ToothOrder.Compose([new Finding { Code = 1 }, .. many], c => c > 100 ? 1 : null)).Modifiers);
+        // A modifier of a modifier rides on the main row its parents reach.
+        var nested = ToothOrder.Compose([new Finding { Code = 30 }, new Finding { Code = 20 }, new Finding { Code = 10 }], c => c > 10 ? c - 10 : null);
+        Assert.Equal("10+30+20", string.Join("; ", nested.Select(r => string.Join("+", r.Modifiers.Prepend(r.Main).Select(f => f.Code)))));
     }
 
     [Fact]
@@ -377,6 +385,60 @@ public sealed class PipelineTests : IDisposable
     }
 
     [Fact]
+    public async Task Anonymized_JPEG_capture_is_shown_in_the_Word_report_from_its_uncompressed_copy()
+    {
+        await using var p = await StartAsync(s =>
+        {
+            s.Drarotec.AnonymizeMode = "Anonymize";
+            (s.Report.IncludeAnnotatedImagesInWord, s.Report.IncludeUnannotatedImagesInWord) = (false, false);
+        });
+        const string uid = "1.2.826.4.1";
+        // A 2D capture as a DICOM-wrapped 4-component JPEG, which only its normalized copy can show.
+        using var gray = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.L8>(40, 30);
+        for (var x = 0; x < 40; x++) for (var y = 0; y < 30; y++) gray[x, y] = new((byte)(x * 6));
+        var jpeg = new MemoryStream();
+        gray.Save(jpeg, new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { ColorType = SixLabors.ImageSharp.Formats.Jpeg.JpegColorType.Luminance });
+        var ds = new DicomDataset(DicomTransferSyntax.JPEGProcess1)
+            .AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1").AddOrUpdate(DicomTag.StudyInstanceUID, uid)
+            .AddOrUpdate(DicomTag.Modality, "PX").AddOrUpdate(DicomTag.StudyDate, "20240305").AddOrUpdate(DicomTag.PatientName, "Novak^Ana")
+            .AddOrUpdate(DicomTag.PatientID, "PID-" + uid).AddOrUpdate(DicomTag.PatientSex, "F").AddOrUpdate(DicomTag.PatientBirthDate, "19800203")
+            .AddOrUpdate(DicomTag.Rows, (ushort)30).AddOrUpdate(DicomTag.Columns, (ushort)40)
+            .AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1).AddOrUpdate(DicomTag.BitsAllocated, (ushort)8);
+        DicomPixelData.Create(ds, true).AddFrame(new MemoryByteBuffer(FourComponents(jpeg.ToArray())));
+        var file = Path.Combine(p.Settings.Watcher.InboxFolder, "capture.dcm");
+        new DicomFile(ds).Save(file);
+        File.SetLastWriteTimeUtc(file, Copied);
+        await QueueAsync(p, uid, file);
+
+        await Until(() => p.Log.Has("Word report written: ") && !p.Get<StudyTracker>().IsActive(uid));
+        Assert.True(p.Log.Has("(PX template, 1 image(s)"));
+    }
+
+    /// <summary>A one-component baseline JPEG as four components, each in a scan of its own with the same data.</summary>
+    private static byte[] FourComponents(byte[] gray)
+    {
+        var o = new List<byte>(gray[..2]);
+        for (var i = 2; i < gray.Length;)
+        {
+            int marker = gray[i + 1], length = gray[i + 2] << 8 | gray[i + 3];
+            var segment = gray[i..(i + 2 + length)];
+            i += 2 + length;
+            if (marker == 0xC0)
+            {
+                o.AddRange([0xFF, 0xC0, 0, 8 + 3 * 4, .. segment[4..9], 4]);
+                for (byte c = 1; c <= 4; c++) o.AddRange([c, segment[11], segment[12]]);
+            }
+            else if (marker == 0xDA)
+            {
+                for (byte c = 1; c <= 4; c++) o.AddRange([0xFF, 0xDA, 0, 8, 1, c, segment[6], 0, 63, 0, .. gray[i..^2]]);
+                break;
+            }
+            else o.AddRange(segment);
+        }
+        return [.. o, 0xFF, 0xD9];
+    }
+
+    [Fact]
     public async Task Cbct_study_in_UploadOnly_mode_is_uploaded_without_analysis()
     {
         await using var p = await StartAsync(s => s.Drarotec.CbctMode = "UploadOnly");
@@ -446,6 +508,7 @@ public sealed class PipelineTests : IDisposable
 
         var row = Assert.Single(await repull.ListAsync(25, default));
         Assert.Equal((analysisUid, "ELX-9"), (row.Summary.Uid, row.Patient.PatientId));
+        Assert.Empty((await repull.SearchAnalysesAsync(" ", default)).Rows);
         var basePath = await repull.RepullAsync(analysisUid, default);
 
         Assert.StartsWith(Path.Combine(p.Settings.Watcher.OutputFolder, "Ana Novak_"), basePath);

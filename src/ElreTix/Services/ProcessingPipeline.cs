@@ -216,7 +216,8 @@ public sealed class ProcessingPipeline : BackgroundService
                     var normalized = _normalizer.TryNormalize(files[i]);
                     if (normalized is null) continue;
                     (normalizedTemps ??= new()).Add(normalized);
-                    (normalizedMap ??= new(StringComparer.OrdinalIgnoreCase))[files[i].FullName] = normalized;
+                    // Keyed by the study's own file: files[i] may be an anonymized, encrypted or repaired copy.
+                    (normalizedMap ??= new(StringComparer.OrdinalIgnoreCase))[study.Files[i].FullName] = normalized;
                     files[i] = normalized;
                 }
                 uploadFiles = files;
@@ -303,6 +304,9 @@ public sealed class ProcessingPipeline : BackgroundService
                 foreach (var t in repairedTemps) { try { t.Delete(); } catch { /* best effort */ } }
             if (downscaledTemps is not null)
                 foreach (var t in downscaledTemps) { try { t.Delete(); } catch { /* best effort */ } }
+            // The uncompressed copies serve the reports; with no report to write they go now.
+            if (report is null && normalizedTemps is not null)
+                foreach (var n in normalizedTemps) { try { n.Delete(); } catch { /* best effort */ } }
         }
 
         if (report is not null && _report.FetchPatientWebUrl)
@@ -493,6 +497,12 @@ public sealed class ProcessingPipeline : BackgroundService
                 reportFailures.Add("reports: " + ex.Message);
                 _log.LogError(ex, "Study {Uid}: preparing the reports failed.", study.StudyInstanceUid);
             }
+            finally
+            {
+                // The reports are done with the uncompressed copies, also when a step was cancelled.
+                if (normalizedTemps is not null)
+                    foreach (var n in normalizedTemps) { try { n.Delete(); } catch { /* best effort */ } }
+            }
 
             if (reportFailures.Count > 0)
             {
@@ -568,7 +578,9 @@ public sealed class ProcessingPipeline : BackgroundService
             case "UPLOADANDANALYZE":
                 break;
             case "ASK":
+                break;
             case "":
+                mode = "ASK";
                 break;
             default:
                 _log.LogWarning(
