@@ -217,7 +217,9 @@ internal class Program
         Mutex? instanceMutexGuard = null;
         bool firstInstance = true;
         if (!cliAnalysisMode)
-            instanceMutexGuard = new Mutex(true, @"Global\ElreTix-for-Drarotec", out firstInstance);
+            try { instanceMutexGuard = new Mutex(true, @"Global\ElreTix-for-Drarotec", out firstInstance); }
+            // The service's mutex, created under a system account, denies this user: an instance runs.
+            catch (UnauthorizedAccessException) { firstInstance = false; }
         try
         {
         // Only a non-first launch gets here. It first tries to bring the running instance's window
