@@ -69,8 +69,8 @@ public sealed class RomexisSource(IOptions<AppSettings> opt, DicomService dicom,
                 DefaultCommandTimeout = (uint)Math.Max(3, _cfg.QueryTimeoutSeconds),
             };
             var conn = new MySqlConnection(mb.ConnectionString);
-            await conn.OpenAsync(ct);
-            return conn;
+            try { await conn.OpenAsync(ct); return conn; }
+            catch { await conn.DisposeAsync(); throw; }
         }
         else
         {

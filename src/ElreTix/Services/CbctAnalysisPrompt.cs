@@ -49,6 +49,8 @@ using var reg = ct.Register(() =>
 try { if (dlg.IsHandleCreated) dlg.BeginInvoke(dlg.Close); }
 catch { }
 });
+// A cancellation before the handle existed closes the dialog as soon as it is shown.
+dlg.Shown += (_, _) => { if (ct.IsCancellationRequested) dlg.Close(); };
 var dr = dlg.ShowDialog();
 // TrySetResult, because the catch below may also try to set a result.
 tcs.TrySetResult(dr switch

@@ -128,8 +128,8 @@ public static class DrarotecWebLink
     {
         if (string.IsNullOrWhiteSpace(url)) return "";
         if (!Uri.TryCreate(url, UriKind.Absolute, out var parsed)) return "";
-        // With no query there are no keys to strip, but AbsoluteUri still keeps the fragment here.
-        if (string.IsNullOrEmpty(parsed.Query)) return parsed.AbsoluteUri;
+        // With no query there are no keys to strip; the fragment is still removed.
+        if (string.IsNullOrEmpty(parsed.Query)) return parsed.GetLeftPart(UriPartial.Path);
 
         // Only X-Dc-* parameters are presigned-report keys — any other parameter survives.
         var kept = parsed.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)

@@ -155,9 +155,9 @@ public sealed class WordReportService(IOptions<AppSettings> opt, ConditionLabele
                     table.Append(SpanRow("Parodont (PBL): " + grp.Periodontal, columns: 2, italic: true, fill: "F2F2F2"));
             }
             // Keep the header row repeating at the top of every page, keep table rows together
-            // across page breaks, and keep the table attached to its preceding content.
-            ApplyPageFlow(table, headerRows: 1);
+            // across page breaks, and keep the table attached to its preceding content (so it is in the body first).
             body.Append(table);
+            ApplyPageFlow(table, headerRows: 1);
         }
 
         body.Append(Para(""));

@@ -63,7 +63,8 @@ public sealed class WordTemplateService(IOptions<AppSettings> opt, ConditionLabe
             if (!text.Contains("{{")) continue;
             if (text.Trim() == "{{Findings}}" && p.Ancestors<Body>().Any())
             {
-                p.InsertBeforeSelf(FindingsBlock(report));
+                // The page flow marks the paragraphs above the table, so it runs once the table is in place.
+                if (p.InsertBeforeSelf(FindingsBlock(report)) is Table table) WordReportService.ApplyPageFlow(table, headerRows: 1);
                 p.Remove();
             }
             else if (text.Trim() == "{{Images}}" && p.Ancestors<Body>().Any())
@@ -98,7 +99,6 @@ public sealed class WordTemplateService(IOptions<AppSettings> opt, ConditionLabe
         table.Append(WordReportService.Row(true, "Zob", "Diagnoza", "Diagnoza (EN)"));
         foreach (var f in ToothOrder.SortFlat(report.Findings))
             table.Append(WordReportService.Row(false, f.ToothNumber?.ToString() ?? "", labels.Localized(f.Code), labels.EnglishName(f.Code)));
-        WordReportService.ApplyPageFlow(table, headerRows: 1);
         return table;
     }
 

@@ -45,7 +45,7 @@ public sealed class AboutForm : Form
         var logoGap = 16;
         // Width: 484 - 16 - widest line. With a 300-pixel widest line the result 168 is kept; 400
         // would give 68, raised to 150.
-        var titleFont = new Font("Segoe UI", 15f);
+        var titleFont = UiTheme.Sized(15f);
         var headingWidth = new[]
         {
             TextWidth(AppIdentity.ProductName, titleFont),
