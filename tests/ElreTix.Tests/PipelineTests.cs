@@ -308,21 +308,24 @@ public sealed class PipelineTests : IDisposable
         return new Harness { Api = api, Host = host, Log = log, Settings = s };
     }
 
-    /// <summary>Writes a 16-bit grey DICOM image as a copy from elsewhere would arrive (an older write time).</summary>
-    private static string WriteDicom(string path, string study, string modality, int w, int h, int seed)
+    /// <summary>
+    /// Writes a 16-bit grey DICOM image, or with <paramref name="jpeg"/> a JPEG Baseline one holding that frame, as a
+    /// copy from elsewhere would arrive (an older write time).
+    /// </summary>
+    private static string WriteDicom(string path, string study, string modality, int w, int h, int seed, byte[]? jpeg = null)
     {
-        var ds = new DicomDataset()
+        var ds = new DicomDataset(jpeg is null ? DicomTransferSyntax.ExplicitVRLittleEndian : DicomTransferSyntax.JPEGProcess1)
             .AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1")
             .AddOrUpdate(DicomTag.StudyInstanceUID, study).AddOrUpdate(DicomTag.Modality, modality)
             .AddOrUpdate(DicomTag.StudyDate, "20240305").AddOrUpdate(DicomTag.PatientName, "Novak^Ana")
             .AddOrUpdate(DicomTag.PatientID, "PID-" + study).AddOrUpdate(DicomTag.PatientSex, "F")
             .AddOrUpdate(DicomTag.PatientBirthDate, "19800203")
             .AddOrUpdate(DicomTag.Rows, (ushort)h).AddOrUpdate(DicomTag.Columns, (ushort)w)
-            .AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1).AddOrUpdate(DicomTag.BitsAllocated, (ushort)16)
+            .AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1).AddOrUpdate(DicomTag.BitsAllocated, (ushort)(jpeg is null ? 16 : 8))
             .AddOrUpdate(DicomTag.PixelRepresentation, (ushort)0).AddOrUpdate(new DicomTag(0x0028, 0x0004), "MONOCHROME2");
         var pixels = new byte[w * h * 2];
         for (var i = 0; i < pixels.Length; i += 2) pixels[i + 1] = (byte)((i / 2 % w) * 200 / w + seed);
-        DicomPixelData.Create(ds, true).AddFrame(new MemoryByteBuffer(pixels));
+        DicomPixelData.Create(ds, true).AddFrame(new MemoryByteBuffer(jpeg ?? pixels));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         new DicomFile(ds).Save(path);
         File.SetLastWriteTimeUtc(path, Copied);
@@ -398,16 +401,7 @@ public sealed class PipelineTests : IDisposable
         for (var x = 0; x < 40; x++) for (var y = 0; y < 30; y++) gray[x, y] = new((byte)(x * 6));
         var jpeg = new MemoryStream();
         gray.Save(jpeg, new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { ColorType = SixLabors.ImageSharp.Formats.Jpeg.JpegColorType.Luminance });
-        var ds = new DicomDataset(DicomTransferSyntax.JPEGProcess1)
-            .AddOrUpdate(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1").AddOrUpdate(DicomTag.StudyInstanceUID, uid)
-            .AddOrUpdate(DicomTag.Modality, "PX").AddOrUpdate(DicomTag.StudyDate, "20240305").AddOrUpdate(DicomTag.PatientName, "Novak^Ana")
-            .AddOrUpdate(DicomTag.PatientID, "PID-" + uid).AddOrUpdate(DicomTag.PatientSex, "F").AddOrUpdate(DicomTag.PatientBirthDate, "19800203")
-            .AddOrUpdate(DicomTag.Rows, (ushort)30).AddOrUpdate(DicomTag.Columns, (ushort)40)
-            .AddOrUpdate(DicomTag.SamplesPerPixel, (ushort)1).AddOrUpdate(DicomTag.BitsAllocated, (ushort)8);
-        DicomPixelData.Create(ds, true).AddFrame(new MemoryByteBuffer(FourComponents(jpeg.ToArray())));
-        var file = Path.Combine(p.Settings.Watcher.InboxFolder, "capture.dcm");
-        new DicomFile(ds).Save(file);
-        File.SetLastWriteTimeUtc(file, Copied);
+        var file = WriteDicom(Path.Combine(p.Settings.Watcher.InboxFolder, "capture.dcm"), uid, "PX", 40, 30, 0, FourComponents(jpeg.ToArray()));
         await QueueAsync(p, uid, file);
 
         await Until(() => p.Log.Has("Word report written: ") && !p.Get<StudyTracker>().IsActive(uid));
