@@ -275,14 +275,14 @@ public sealed class RomexisSource(IOptions<AppSettings> opt, DicomService dicom,
         foreach (var m in _cfg.PathMappings)
         {
             if (string.IsNullOrWhiteSpace(m.From)) continue;
-            var base0 = m.From.Replace('/', '\\').TrimEnd('\\');
-            if (!p.StartsWith(base0, StringComparison.OrdinalIgnoreCase)) continue;
+            var prefix = m.From.Replace('/', '\\').TrimEnd('\\');
+            if (!p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
             // Requiring a folder boundary stops a rule for "C:\Images" from matching
             // "C:\Images2\a.dcm".
-            if (p.Length != base0.Length && p[base0.Length] != '\\') continue; // need a folder boundary
+            if (p.Length != prefix.Length && p[prefix.Length] != '\\') continue; // need a folder boundary
             // The longest matching From wins. Ties keep the earlier rule, since only a strictly
             // longer prefix replaces it.
-            if (best is null || base0.Length > best.From.TrimEnd('\\').Length) best = m;
+            if (best is null || prefix.Length > best.From.TrimEnd('\\').Length) best = m;
         }
         if (best is null) return p;
         var from = best.From.Replace('/', '\\').TrimEnd('\\');

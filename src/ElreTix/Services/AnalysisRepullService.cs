@@ -271,22 +271,22 @@ public sealed class AnalysisRepullService
         IDrarotecApiClient api, string term, CancellationToken ct)
     {
         // A date query is the dedicated search type.
-        var dateOnly = TryParseSearchDate(term);
+        var birthDate = TryParseSearchDate(term);
         // A date search returns at most 200 patients and applies no name filtering.
-        if (dateOnly is not null)
+        if (birthDate is not null)
         {
-            var byDate = await api.ListPatientsAsync(null, null, dateOnly, 200, 0, ct);
+            var byDate = await api.ListPatientsAsync(null, null, birthDate, 200, 0, ct);
             return byDate.OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
         var words = term.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Cannot be empty here, because the caller passes a trimmed, non-empty term, which splits
         // into at least one word.
-        var wide = words.OrderByDescending(w => w.Length).First();
+        var longest = words.OrderByDescending(w => w.Length).First();
 
         // Two separate searches: the whole query over the ID fields, the longest word over the names.
         var byId = api.ListPatientsAsync(null, term, null, 200, 0, ct);
-        var byName = api.ListPatientsAsync(wide, null, null, 200, 0, ct);
+        var byName = api.ListPatientsAsync(longest, null, null, 200, 0, ct);
         await Task.WhenAll(byId, byName);
 
         // From the by-ID search only an exact ID match is taken.

@@ -51,8 +51,8 @@ namespace ElreTix.Services
 
             try
             {
-                IReadOnlyList<Models.StudyImageRef> uids = await api.ListStudyImagesAsync(studyUid, ct);
-                if (uids.Count == 0)
+                IReadOnlyList<Models.StudyImageRef> imageRefs = await api.ListStudyImagesAsync(studyUid, ct);
+                if (imageRefs.Count == 0)
                 {
                     _log.LogInformation("Study {Uid}: the API returned no images to annotate.", studyLogId);
                     return AnnotatedImagesResult.Empty;
@@ -63,7 +63,7 @@ namespace ElreTix.Services
                 // Per tooth number, the crops that show it, collected over every study image.
                 var toothCrops = new Dictionary<int, List<ToothCropPair>>();
 
-                foreach (Models.StudyImageRef imageRef in uids)
+                foreach (Models.StudyImageRef imageRef in imageRefs)
                 {
                     string imageUid = imageRef.Uid;
                     // A limit of zero or less means unlimited; the limit counts only images that
@@ -159,7 +159,7 @@ namespace ElreTix.Services
 
                 _log.LogInformation("Study {Uid}: {Count} AI-annotated image(s), {Teeth} tooth/teeth with {Views} crop view(s) generated from {Images} study image(s).",
                     studyLogId, results.Count, byTooth.Count,
-                    byTooth.Values.Sum(v => v.Count), uids.Count);
+                    byTooth.Values.Sum(v => v.Count), imageRefs.Count);
                 return new AnnotatedImagesResult(results, unannotated, byTooth);
             }
             catch (OperationCanceledException) { throw; }

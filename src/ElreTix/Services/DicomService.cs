@@ -586,8 +586,8 @@ public sealed class DicomService
         long rowBytes = (long)columns * samples * (bitsAllocated / 8);
         if (rowBytes <= 0) return false;
 
-        var buffer = ds.GetDicomItem<DicomItem>(DicomTag.PixelData) as DicomElement;
-        var actual = buffer?.Buffer.Size ?? 0;
+        var pixelData = ds.GetDicomItem<DicomItem>(DicomTag.PixelData) as DicomElement;
+        var actual = pixelData?.Buffer.Size ?? 0;
         if (actual == 0 || actual == rowBytes * rows)
             return false; // unreadable, or consistent
 

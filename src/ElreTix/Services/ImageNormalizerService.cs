@@ -180,10 +180,10 @@ public sealed partial class ImageNormalizerService
             var isCt   = ds.GetSingleValueOrDefault(DicomTag.Modality, "").Equals("CT",
                          StringComparison.OrdinalIgnoreCase);
             // A missing NumberOfFrames counts as 1, so such a file is treated as single-frame.
-            var isMFrm = ds.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1) != 1;
+            var isMultiFrame = ds.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1) != 1;
 
             // Baseline (.50) / Extended (.51) JPEG DICOM → try the embedded JPEG first.
-            var isJpegBaselineExtended = !isCt && !isMFrm && ts != null && (
+            var isJpegBaselineExtended = !isCt && !isMultiFrame && ts != null && (
                 ts.UID.UID == DicomTransferSyntax.JPEGProcess1.UID.UID ||
                 ts.UID.UID == DicomTransferSyntax.JPEGProcess2_4.UID.UID);
             if (isJpegBaselineExtended)
@@ -206,7 +206,7 @@ public sealed partial class ImageNormalizerService
             }
 
             // This is reached only when decompression is disabled or it returned null.
-            if (isCt || isMFrm)
+            if (isCt || isMultiFrame)
             {
                 _log.LogWarning("{File}: compressed {Kind} DICOM ({Ts}) could not be decompressed — uploading it as-is (Drarotec may reject it).",
                     file.Name, isCt ? "CT/CBCT" : "multi-frame", ts!.UID.Name);

@@ -449,7 +449,7 @@ public sealed class ProcessingPipeline : BackgroundService
 
                         var toothCrops = _report.IncludeToothCropsInWord && annotatedResult.ToothCrops.Count > 0
                             ? annotatedResult.ToothCrops : null;
-                        var rrImages = new ReportImages(
+                        var reportImages = new ReportImages(
                             images,
                             _report.IncludeUnannotatedImagesInWord ? annotatedResult.Unannotated : [],
                             _report.IncludeAnnotatedImagesInWord ? annotated : [],
@@ -459,12 +459,12 @@ public sealed class ProcessingPipeline : BackgroundService
                         study.StudyKindLabel = kind.ToString();
                         var path = basePath + ".docx";
                         if (_wordTemplate.IsActiveFor(kind))
-                            _wordTemplate.Generate(path, kind, study.Patient, study, report, rrImages);
+                            _wordTemplate.Generate(path, kind, study.Patient, study, report, reportImages);
                         else
-                            _word.Generate(path, study.Patient, study, report, rrImages);
+                            _word.Generate(path, study.Patient, study, report, reportImages);
                         _log.LogInformation(
                             "Word report written: {File} ({Kind} template, {Images} image(s){Preview}).",
-                            path, kind, rrImages.Count, preview is null ? "" : " + preview");
+                            path, kind, reportImages.Count, preview is null ? "" : " + preview");
 
                         // The report is opened only in an interactive desktop session. Under a
                         // Windows service there is no desktop to show it on.

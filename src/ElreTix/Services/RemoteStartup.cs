@@ -123,9 +123,9 @@ public static class RemoteStartup
             state.Notes.Add("No server settings available — running with this file's own Drarotec/Report settings.");
         }
 
-        // When no server or cached settings exist, merged2 is null and the caller keeps its own
+        // When no server or cached settings exist, mergedJson is null and the caller keeps its own
         // settings sources.
-        string? merged2 = sharedJson != null ? TryMerge(localSettingsPath, sharedJson, state.Notes) : null;
+        string? mergedJson = sharedJson != null ? TryMerge(localSettingsPath, sharedJson, state.Notes) : null;
 
         // 3) seat — the workstation does not work without one; the user may retry while seats are taken.
         if (needSeat)
@@ -193,7 +193,7 @@ public static class RemoteStartup
         }
 
         // From here the Result owns the client; every early return above disposes it instead.
-        return new Result(client, state, merged2);
+        return new Result(client, state, mergedJson);
     }
 
     /// <summary>Apply the server settings over the local "App" section without touching local-only sections (Watcher, Romexis and Server).</summary>

@@ -122,7 +122,7 @@ public sealed class WordReportService(IOptions<AppSettings> opt, ConditionLabele
                     _labels.ParentOf, _labels.OrderRank);
                 // This produces one row per entry in canalSummaries, and each row joins that
                 // entry's findings with commas.
-                foreach (var (operatedTooth, canalFindings) in canalSummaries)
+                foreach (var (tooth, canalFindings) in canalSummaries)
                 {
                     table.Append(Row(false,
                         string.Join(", ", canalFindings.Select(f => _labels.Localized(f.Code))),
@@ -242,11 +242,11 @@ public sealed class WordReportService(IOptions<AppSettings> opt, ConditionLabele
             Id = main.GetIdOfPart(part)
         };
         // Schema: header/footer references come first in sectPr — insert after the last one, or at the start.
-        var first = sect.Elements().LastOrDefault(e =>
+        var lastReference = sect.Elements().LastOrDefault(e =>
             e is HeaderReference || e is FooterReference);
         // PrependChild is used when the sectPr has no header or footer references yet.
-        if (first is null) sect.PrependChild(reference);
-        else sect.InsertAfter(reference, first);
+        if (lastReference is null) sect.PrependChild(reference);
+        else sect.InsertAfter(reference, lastReference);
     }
 
     /// <summary>Small grey centred italic line with a thin rule above it (used as the page footer).</summary>
@@ -383,16 +383,16 @@ public sealed class WordReportService(IOptions<AppSettings> opt, ConditionLabele
         var table = NewTable();
         foreach (var (key, value) in rows)
         {
-            var cellGrey = new TableRow(
+            var row = new TableRow(
                 new TableCell(new Paragraph(new Run(new RunProperties(new Bold(), new FontSize { Val = "20" }),
                     new Text(key) { Space = SpaceProcessingModeValues.Preserve }))),
                 new TableCell(new Paragraph(new Run(new RunProperties(new FontSize { Val = "20" }),
                     new Text(value ?? "") { Space = SpaceProcessingModeValues.Preserve }))));
             // give the first cell a fixed width
-            var first = cellGrey.GetFirstChild<TableCell>()!;
+            var first = row.GetFirstChild<TableCell>()!;
             // A Pct width is in fiftieths of a percent, so 1600 is 32% of the table width.
             first.PrependChild(new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Pct, Width = "1600" }));
-            table.Append(cellGrey);
+            table.Append(row);
         }
         return table;
     }

@@ -84,8 +84,8 @@ public sealed class AboutForm : Form
         y = rule2.Bottom + 12;
 
         // ---- company ----
-        var counterpartyForm = Line("BRANOVEX d.o.o.", sansBold, CompanyInfo.Ink, Pad, y, ContentWidth);
-        var street = Line("Example Street 1", sans, CompanyInfo.Ink, Pad, counterpartyForm.Bottom, ContentWidth);
+        var companyName = Line("BRANOVEX d.o.o.", sansBold, CompanyInfo.Ink, Pad, y, ContentWidth);
+        var street = Line("Example Street 1", sans, CompanyInfo.Ink, Pad, companyName.Bottom, ContentWidth);
         var cityCountry = Line("1000 Example City, Exampleland", sans, CompanyInfo.Ink, Pad, street.Bottom, ContentWidth);
         var email = LinkLine("E-mail:  ", "info@branovex.example", "mailto:info@branovex.example", sans, Pad, cityCountry.Bottom + 6);
         var phone = Line("Phone:   +000 1 234 56 78", sans, CompanyInfo.Ink, Pad, email.Bottom + 2, ContentWidth);
@@ -124,7 +124,7 @@ public sealed class AboutForm : Form
             rule1,
             licenseHeading, machine,
             rule2,
-            counterpartyForm, street, cityCountry,
+            companyName, street, cityCountry,
             email, phone, website,
             copyright, licensed, notMedical, trademarks,
             legal, license, close,
