@@ -48,7 +48,6 @@ internal class Program
             // Best-effort: SetDefaultFont throws once the app has already created a control.
             try { System.Windows.Forms.Application.SetDefaultFont(ElreTix.UI.UiTheme.Font); } catch (InvalidOperationException) { /* already initialized */ }
         }
-        consoleAllocated = false;
         if (OperatingSystem.IsWindows() && !WindowsServiceHelpers.IsWindowsService())
         {
             if (args.Length >= 1

@@ -79,7 +79,7 @@ public sealed class RomexisSource(IOptions<AppSettings> opt, DicomService dicom,
                 DataSource = ConfiguredDataSource(),
                 InitialCatalog = _cfg.Database,
                 ConnectTimeout = Math.Max(3, _cfg.QueryTimeoutSeconds),
-                Encrypt = (SqlConnectionEncryptOption)_cfg.Encrypt,
+                Encrypt = _cfg.Encrypt,
                 TrustServerCertificate = true, // Romexis-bundled SQL Express uses a self-signed certificate by default
                 ApplicationName = "ElreTix for Drarotec",
             };

@@ -79,8 +79,7 @@ public static class DicomCharsetAliases
                 {
                     // Each spelling, as is and in lower case, maps back to its defined term and is registered
                     // with fo-dicom so an oddly spelled Specific Character Set still decodes.
-                    string upper = variant;
-                    string[] spellings = { upper, upper.ToLowerInvariant() };
+                    string[] spellings = { variant, variant.ToLowerInvariant() };
                     foreach (string spelling in spellings)
                     {
                         // Both ISO_IR 13 and ISO 2022 IR 13 write into the one map; any spelling

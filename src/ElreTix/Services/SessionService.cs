@@ -45,7 +45,7 @@ public sealed class SessionService(
         log.LogInformation(removed
             ? "Signed out of Drarotec — stored credentials and the cached token were removed from this computer."
             : "Signed out of Drarotec — the cached token was cleared (no stored credentials to remove).");
-        // TokenClearedis always true because the token is cleared unconditionally above.
+        // TokenCleared is always true because the token is cleared unconditionally above.
         return new SignOutResult(CredentialsRemoved: removed, TokenCleared: true);
     }
 }

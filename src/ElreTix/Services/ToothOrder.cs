@@ -96,7 +96,7 @@ public static class ToothOrder
         // Turns the int.MinValue key back into null, so findings without a tooth sort last through
         // OrderKey.
         countsPerTooth = perTooth.OrderBy(g => OrderKey(g.Key == int.MinValue ? (int?)null : g.Key))
-                                  .Select(g => ((int?)(g.Key == int.MinValue ? (int?)null : g.Key), g.Value.OrderBy(f => f.Code).ToList()))
+                                  .Select(g => (g.Key == int.MinValue ? (int?)null : g.Key, g.Value.OrderBy(f => f.Code).ToList()))
                                   .ToList();
         // Findings not pulled out keep their original relative order.
         return rest;

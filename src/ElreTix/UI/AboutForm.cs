@@ -43,8 +43,6 @@ public sealed class AboutForm : Form
         // The three title lines run down the right of the logo; the logo takes the width the widest title line
         // leaves, kept between 150 and 230 pixels.
         var logoGap = 16;
-        // Width: 484 - 16 - widest line. With a 300-pixel widest line the result 168 is kept; 400
-        // would give 68, raised to 150.
         var titleFont = UiTheme.Sized(15f);
         var headingWidth = new[]
         {
