@@ -34,7 +34,7 @@ internal class Program
         int logRetentionDays;
 
         DicomCharsetAliases.Register();
-        int restart = Array.FindIndex(args, a => a.Equals("--restart-after", StringComparison.OrdinalIgnoreCase));
+        int restart = Array.FindIndex(args, a => a.Equals(AppRestart.Switch, StringComparison.OrdinalIgnoreCase));
         if (restart >= 0)
         {
             if (restart + 1 < args.Length && int.TryParse(args[restart + 1], out int pid)) AppRestart.WaitForExit(pid, TimeSpan.FromSeconds(60));

@@ -97,7 +97,7 @@ public sealed class ImagingServerHost : BackgroundService
         }
 
         var key = s.ApiKey;
-        const string Api = "/api/v1";
+        const string Api = ServerProtocol.BasePath;
 
         // Every endpoint is behind the shared API key; clients identify themselves to the access log.
         app.Use(async (ctx, next) =>
@@ -105,7 +105,7 @@ public sealed class ImagingServerHost : BackgroundService
             // Any path outside /api/v1 gets a bare 404 before the key check, so unknown URLs never
             // reach the key comparison or the warning log.
             if (!ctx.Request.Path.StartsWithSegments(Api)) { ctx.Response.StatusCode = StatusCodes.Status404NotFound; return; }
-            var given = ctx.Request.Headers["X-Api-Key"].ToString();
+            var given = ctx.Request.Headers[ServerProtocol.ApiKeyHeader].ToString();
             // Every /api/v1 endpoint, including hello and the installer download, needs the key. A
             // missing header reads as an empty string and never matches, because ExecuteAsync
             // refuses to start with a blank key.
@@ -384,8 +384,8 @@ public sealed class ImagingServerHost : BackgroundService
     // ----- HTTP helpers -----
 
     private static ClientIdentity Who(HttpContext ctx) => new(
-        Clean(ctx.Request.Headers["X-Client-Host"].ToString(), "?"),
-        Clean(ctx.Request.Headers["X-Client-User"].ToString(), "?"),
+        Clean(ctx.Request.Headers[ServerProtocol.ClientHostHeader].ToString(), "?"),
+        Clean(ctx.Request.Headers[ServerProtocol.ClientUserHeader].ToString(), "?"),
         ctx.Connection.RemoteIpAddress?.ToString() ?? "?");
 
     private static string Clean(string s, string fallback)

@@ -93,7 +93,7 @@ MaximizeBox = false;
 ShowInTaskbar = true;
 // Kept on top, since a background service has no window to raise it from.
 TopMost = true;
-Font = UI.UiTheme.Sized(9f);
+Font = UI.UiTheme.Font;
 
 // Read the study's own patient data.
 var name = study.Patient.FullName;

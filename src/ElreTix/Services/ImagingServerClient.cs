@@ -52,10 +52,10 @@ public sealed class ImagingServerClient : IDisposable
             Timeout = timeout ?? TimeSpan.FromMinutes(5)
         };
         // A null key goes out as an empty header value rather than leaving the header out.
-        _http.DefaultRequestHeaders.Add("X-Api-Key", apiKey ?? "");
-        _http.DefaultRequestHeaders.Add("X-Client-Host", Host);
-        _http.DefaultRequestHeaders.Add("X-Client-User", User);
-        _http.DefaultRequestHeaders.Add("X-Client-Version", Version);
+        _http.DefaultRequestHeaders.Add(ServerProtocol.ApiKeyHeader, apiKey ?? "");
+        _http.DefaultRequestHeaders.Add(ServerProtocol.ClientHostHeader, Host);
+        _http.DefaultRequestHeaders.Add(ServerProtocol.ClientUserHeader, User);
+        _http.DefaultRequestHeaders.Add(ServerProtocol.ClientVersionHeader, Version);
     }
 
     public string ServerUrl { get; }

@@ -62,7 +62,7 @@ public sealed class SettingsForm : Form
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(980, 680);
         MinimumSize = new Size(780, 520);
-        Font = UiTheme.Sized(9.0f);
+        Font = UiTheme.Font;
         ShowInTaskbar = false;
 
         var header = new Label
@@ -72,7 +72,7 @@ public sealed class SettingsForm : Form
             Text = _writable ? "File: " + path
                 : "File: " + path + "\n" +
                   "This location is not writable (no administrator rights?). Saving will ask for another location; move the file here by hand afterwards, or run the program as administrator.",
-            ForeColor = _writable ? SystemColors.ControlText : Color.FromArgb(183, 28, 28),
+            ForeColor = _writable ? SystemColors.ControlText : CompanyInfo.Alarm,
         };
         // The warning text takes a second line, so the header grows from 40 to 52 pixels.
         if (!_writable) header.Height = 52;
